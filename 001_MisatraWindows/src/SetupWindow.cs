@@ -16,7 +16,7 @@ internal sealed partial class SetupWindow : Form {
 	private static readonly Color Border = Color.FromArgb(198, 211, 229);
 	private readonly ListBox appList = new() { AccessibleName = "应用", Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
 	private readonly ComboBox compactPicker = new() { AccessibleName = "应用", DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left | AnchorStyles.Right };
-	private readonly TextBox address = new() { AccessibleName = "接口地址", PlaceholderText = "输入 HTTPS 接口地址", Anchor = AnchorStyles.Left | AnchorStyles.Right };
+	private readonly TextBox address = new() { AccessibleName = "接口地址", Anchor = AnchorStyles.Left | AnchorStyles.Right };
 	private readonly TextBox key = new() { AccessibleName = "API Key", UseSystemPasswordChar = true, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 	private readonly ComboBox auth = new() { AccessibleName = "认证方式", DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 	private readonly TextBox path = new() { AccessibleName = "配置文件路径", ReadOnly = true, Anchor = AnchorStyles.Left | AnchorStyles.Right };
@@ -103,7 +103,7 @@ internal sealed partial class SetupWindow : Form {
 		SizeChanged += (_, _) => UpdateResponsiveLayout();
 		// After a DPI change the font height changes, so the list item height and the sidebar
 		// width are recomputed.
-		appList.DpiChangedAfterParent += (_, _) => UpdateResponsiveLayout();
+		appList.FontChanged += (_, _) => UpdateResponsiveLayout();
 		// Set last, after all handlers are attached, so that RefreshClient fills the details pane
 		// for the first app.
 		appList.SelectedIndex = 0;
@@ -253,7 +253,7 @@ internal sealed partial class SetupWindow : Form {
 	/// <summary>
 	/// Converts 96-DPI logical pixels to device pixels. At 144 DPI, 208 becomes 312.
 	/// </summary>
-	private int ScaleLogical(int pixels) => (int)Math.Round(pixels * DeviceDpi / 96D);
+	private int ScaleLogical(int pixels) => (int)Math.Round(pixels * CurrentAutoScaleDimensions.Width / 96D);
 
 	private void UpdateResponsiveLayout() {
 		// The sidebar collapses below 744 logical pixels, which is 930 device pixels at 120 DPI.

@@ -100,7 +100,7 @@ internal sealed class SignedWindowsUpdateSource(string architecture) : SimpleWeb
     /// </summary>
     private static string UpdateFeed(string architecture) => (typeof(SignedWindowsUpdateSource).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == "UpdateBaseUrl")?.Value ?? "https://203.0.113.10").TrimEnd('/') + "/updates/windows-" + architecture + "/";
     public override async Task DownloadReleaseEntry(IVelopackLogger logger, VelopackAsset release, string localFile, Action<int>? progress, CancellationToken cancelToken) {
-        await using FileStream output = new(localFile, FileMode.Create, FileAccess.Write, FileShare.None);
+        using FileStream output = new(localFile, FileMode.Create, FileAccess.Write, FileShare.None);
         // 8 << 20 is 8 MiB. A 20 MiB package is fetched as 0–8 MiB, 8–16 MiB, then 16–20 MiB.
         const int chunkSize = 8 << 20;
         for (long offset = 0; release.Size == 0 || offset < release.Size; offset += chunkSize) {

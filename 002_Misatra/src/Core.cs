@@ -11,7 +11,6 @@ using Tomlyn;
 using Tomlyn.Model;
 using YamlDotNet.RepresentationModel;
 
-using Client = Misatra.Shared.Client;
 
 internal sealed record FileChange(string Path, byte[]? Original, byte[]? Updated)
 {
@@ -279,7 +278,7 @@ public sealed class Gateway
             max_output_tokens = 64
           }
         ),
-        Client.WorkBuddy => (
+        not Client.Claude => (
           HttpMethod.Post,
           "chat/completions",
           new
