@@ -44,6 +44,7 @@ internal sealed class UpdateWindow : Form {
 		skip.DialogResult = DialogResult.Ignore;
 		later.DialogResult = DialogResult.Cancel;
 		CancelButton = later;
+		ActiveControl = install;
 	}
 
 	public void BeginDownload() {
