@@ -106,7 +106,7 @@ internal static class OtherConfigurations
             },
             shell_type = "shell_command",
             apply_patch_tool_type = "list",
-            input_modalities = new[] { 0, 1, 0 },
+            input_modalities = new[] { "text", "image" },
             supports_search_tool = true,
             priority = order,
             supports_reasoning_summaries = false,

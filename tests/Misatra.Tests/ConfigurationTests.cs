@@ -50,6 +50,7 @@ public sealed class ConfigurationTests : IDisposable
 
         Files(path).Prepare(client, Settings(client), legacy).Commit();
         Assert.Contains(expected, File.ReadAllText(Path.Combine(folder, written)));
+        if (client == Client.Codex) Assert.Contains("\"input_modalities\":[\"text\",\"image\"]", File.ReadAllText(Path.Combine(folder, "misatra-model-catalog.json")));
 
         Files(path).Prepare(client, null).Commit();
         var after = Snapshot();
