@@ -107,7 +107,7 @@ internal sealed class SignedWindowsUpdateSource(string architecture) : SimpleWeb
             long end = release.Size == 0 ? offset + chunkSize - 1 : Math.Min(release.Size - 1, offset + chunkSize - 1);
             await DownloadRangeAsync(new Uri(BaseUri, "packages/" + release.FileName), output, offset, end, release.Size, cancelToken);
             progress?.Invoke(release.Size == 0 ? 1 : (int)((output.Length * 100) / release.Size));
-            if (release.Size == 0) break;
+            if (release.Size == 0 || output.Length == release.Size) break;
         }
         output.Flush();
     }

@@ -1,8 +1,14 @@
 using System.Formats.Asn1;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Misatra.Windows;
+using Velopack;
+using Velopack.Logging;
+using Velopack.Sources;
 
 namespace Misatra.Tests;
 
@@ -55,5 +61,41 @@ public class UpdateFeedTests
         Assert.Throws<CryptographicException>(() => SignedWindowsUpdateSource.VerifyFeed(Feed(signer: other), "win-x64", PublicKey(Signer)));
         Assert.Throws<InvalidDataException>(() => SignedWindowsUpdateSource.VerifyFeed(Feed("win-arm64"), "win-x64", PublicKey(Signer)));
         Assert.Throws<InvalidDataException>(() => SignedWindowsUpdateSource.VerifyFeed(Feed(fileName: "../SollaZa-1.2.0-full.nupkg"), "win-x64", PublicKey(Signer)));
+    }
+
+    [Fact]
+    public async Task PackageOverOneRangeIsDownloadedFromAServerThatIgnoresRange()
+    {
+        var package = new byte[(8 << 20) + 10];
+        new Random(1).NextBytes(package);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        // Every request gets the whole package with 200, whatever its Range.
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                context.Response.ContentLength64 = package.Length;
+                await context.Response.OutputStream.WriteAsync(package, 0, package.Length);
+                context.Response.Close();
+            }
+        });
+        var source = new SignedWindowsUpdateSource("x64");
+        // The feed's host is a build setting; here it points at the local server.
+        typeof(SimpleWebSource).GetField("<BaseUri>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(source, new Uri($"http://127.0.0.1:{port}/updates/windows-x64/"));
+        var file = Path.GetTempFileName();
+        try
+        {
+            await source.DownloadReleaseEntry(NullVelopackLogger.Instance, new VelopackAsset { FileName = "SollaZa-1.2.0-full.nupkg", Size = package.Length }, file, null, CancellationToken.None);
+            Assert.True(package.SequenceEqual(File.ReadAllBytes(file)));
+        }
+        finally { File.Delete(file); }
     }
 }
