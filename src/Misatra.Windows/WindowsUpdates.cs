@@ -7,10 +7,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Win32;
 using Velopack;
-using Velopack.Locators;
 using Velopack.Logging;
 using Velopack.Sources;
 

@@ -6,10 +6,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Runtime.Versioning;
-using Tomlyn;
-using Tomlyn.Model;
-using YamlDotNet.RepresentationModel;
 
 
 internal sealed record FileChange(string Path, byte[]? Original, byte[]? Updated)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Tomlyn;
 using Tomlyn.Model;
 using YamlDotNet.Core;
