@@ -16,7 +16,7 @@ internal sealed record LaunchTarget(string Path, bool IsPackaged = false) {
         ProcessStartInfo item = new(Path) { UseShellExecute = true };
         // Executables start in their own folder so relative paths they use resolve beside them.
         if (IsExecutable) item.WorkingDirectory = System.IO.Path.GetDirectoryName(Path) ?? "";
-        using Process? _1 = Process.Start(item);
+        using Process? process = Process.Start(item);
     }
     public bool IsLegacyOpenCode() => File.Exists(Path) && FileVersionInfo.GetVersionInfo(Path).ProductMajorPart == 1;
     public bool HasObsoleteClaude() => File.Exists(Path) && Version.TryParse(FileVersionInfo.GetVersionInfo(Path).ProductVersion, out Version? version) && version.Major > 0 && version < new Version(4, 4212, 0);

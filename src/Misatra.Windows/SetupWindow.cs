@@ -47,9 +47,8 @@ internal sealed partial class SetupWindow : Form {
 	public SetupWindow() {
 		SuspendLayout();
 		Text = "AI 切号工具";
-		// This local shadows the executable text box field.
-		var executable = Environment.ProcessPath;
-		if (executable is not null) Icon = Icon.ExtractAssociatedIcon(executable) ?? Icon;
+		var processPath = Environment.ProcessPath;
+		if (processPath is not null) Icon = Icon.ExtractAssociatedIcon(processPath) ?? Icon;
 		StartPosition = FormStartPosition.CenterScreen;
 		AutoScaleDimensions = new(96F, 96F);
 		AutoScaleMode = AutoScaleMode.Dpi;
@@ -162,25 +161,24 @@ internal sealed partial class SetupWindow : Form {
 		right.RowStyles.Add(new(SizeType.AutoSize));
 		AddField(compactRow, "应用", compactPicker);
 		right.Controls.Add(compactRow, 0, 0);
-		// This local shadows the title field, so the label is reached through this.title.
-		var title = StackedTable();
-		title.ColumnCount = 2;
-		title.ColumnStyles.Add(new(SizeType.Percent, 100));
-		title.ColumnStyles.Add(new(SizeType.AutoSize));
-		title.Margin = new(0, 0, 0, 14);
-		this.title.Font = new(Font.FontFamily, 18F, FontStyle.Bold);
-		this.title.ForeColor = Navy;
-		this.title.Anchor = AnchorStyles.Left;
-		this.title.Margin = new(0, 0, 8, 0);
+		var heading = StackedTable();
+		heading.ColumnCount = 2;
+		heading.ColumnStyles.Add(new(SizeType.Percent, 100));
+		heading.ColumnStyles.Add(new(SizeType.AutoSize));
+		heading.Margin = new(0, 0, 0, 14);
+		title.Font = new(Font.FontFamily, 18F, FontStyle.Bold);
+		title.ForeColor = Navy;
+		title.Anchor = AnchorStyles.Left;
+		title.Margin = new(0, 0, 8, 0);
 		officialDownload.Anchor = AnchorStyles.Right;
 		officialDownload.Margin = Padding.Empty;
 		officialDownload.AccessibleName = "官方下载";
 		protocol.Margin = new(0, 3, 0, 0);
-		title.Controls.Add(this.title, 0, 0);
-		title.Controls.Add(officialDownload, 1, 0);
-		title.Controls.Add(protocol, 0, 1);
-		title.SetColumnSpan(protocol, 2);
-		right.Controls.Add(title, 0, 1);
+		heading.Controls.Add(title, 0, 0);
+		heading.Controls.Add(officialDownload, 1, 0);
+		heading.Controls.Add(protocol, 0, 1);
+		heading.SetColumnSpan(protocol, 2);
+		right.Controls.Add(heading, 0, 1);
 		var scroller = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Margin = Padding.Empty };
 		var content = StackedTable();
 		content.Controls.Add(form);
@@ -244,8 +242,8 @@ internal sealed partial class SetupWindow : Form {
 		using var brush = new SolidBrush(e.State.HasFlag(DrawItemState.Selected) ? Accent : Navy);
 		e.Graphics.FillRectangle(brush, e.Bounds);
 		// Insets the text 8 logical pixels on each side. Long names end in an ellipsis.
-		var availableTextWidth = Rectangle.Inflate(e.Bounds, -ScaleLogical(8), 0);
-		TextRenderer.DrawText(e.Graphics, WindowsClients.Name((Client)appList.Items[e.Index]!), appList.Font, availableTextWidth, Color.White,
+		var textBounds = Rectangle.Inflate(e.Bounds, -ScaleLogical(8), 0);
+		TextRenderer.DrawText(e.Graphics, WindowsClients.Name((Client)appList.Items[e.Index]!), appList.Font, textBounds, Color.White,
 			TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 		e.DrawFocusRectangle();
 	}

@@ -124,14 +124,13 @@ namespace Misatra
         }
         private static byte[][] Claude(byte[][] current, byte[][] original, Gateway? settings)
         {
-            var profile = ParseJson(current[1]);
+            var meta = ParseJson(current[1]);
             var config = ParseJson(current[2]);
-            var entries = profile["entries"] as JsonArray ?? [];
-            bool applied = profile["appliedId"]?.GetValue<string>() == ProfileId;
+            var entries = meta["entries"] as JsonArray ?? [];
+            bool applied = meta["appliedId"]?.GetValue<string>() == ProfileId;
             byte[]? updated;
             if (settings is null)
             {
-                // Here current[1] is _meta.json, the file holding appliedId.
                 var preceding = ParseJson(original[1])["appliedId"]?.GetValue<string>();
                 for (int i = entries.Count - 1; i >= 0; i--) if (entries[i]?["id"]?.GetValue<string>() == ProfileId) entries.RemoveAt(i);
                 if (applied)
@@ -139,8 +138,8 @@ namespace Misatra
                     // The earlier selection is restored only if its entry still exists. Otherwise
                     // appliedId is dropped.
                     var restored = preceding is not null && entries.Any(e => e?["id"]?.GetValue<string>() == preceding);
-                    if (restored) profile["appliedId"] = preceding;
-                    else profile.Remove("appliedId");
+                    if (restored) meta["appliedId"] = preceding;
+                    else meta.Remove("appliedId");
                     if (config["deploymentMode"]?.GetValue<string>() == "3p")
                     {
                         var previousMode = ParseJson(original[2])["deploymentMode"]?.GetValue<string>();
@@ -152,7 +151,7 @@ namespace Misatra
                 }
                 // The entries key is dropped only if it is empty and _meta.json did not exist
                 // before.
-                if (entries.Count == 0 && original[1] is null) profile.Remove("entries");
+                if (entries.Count == 0 && original[1] is null) meta.Remove("entries");
                 updated = null;
             }
             else
@@ -161,8 +160,8 @@ namespace Misatra
                 if (profileEntry is null) entries.Add(new JsonObject { ["id"] = ProfileId, ["name"] = "自定义网关" });
                 else profileEntry["name"] = "自定义网关";
                 // A freshly created array is not yet attached to the object.
-                if (profile["entries"] is null) profile["entries"] = entries;
-                profile["appliedId"] = ProfileId;
+                if (meta["entries"] is null) meta["entries"] = entries;
+                meta["appliedId"] = ProfileId;
                 config["deploymentMode"] = "3p";
                 updated = JsonSerializer.SerializeToUtf8Bytes(new
                 {
@@ -176,7 +175,7 @@ namespace Misatra
             }
             // When nothing changed, EncodeJson gives back the original bytes, including null for a
             // file that never existed.
-            return [updated!, EncodeJson(profile, original[1]), EncodeJson(config, original[2])];
+            return [updated!, EncodeJson(meta, original[1]), EncodeJson(config, original[2])];
         }
         private static byte[][] OpenCode(byte[][] current, byte[][] original, Gateway? settings, bool legacy)
         {

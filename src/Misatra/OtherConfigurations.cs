@@ -57,9 +57,9 @@ internal static class OtherConfigurations
             // The && chain only removes the entry when the value is a table. The table itself is
             // dropped only if that leaves it empty and the original file had no model_providers.
             if (edited.TryGetValue("model_providers", out var edited_value)
-                && edited_value is TomlTable edited_catalog
-                && edited_catalog.Remove("misatra_desktop_setup")
-                && edited_catalog.Count == 0
+                && edited_value is TomlTable edited_providers
+                && edited_providers.Remove("misatra_desktop_setup")
+                && edited_providers.Count == 0
                 && !unedited.ContainsKey("model_providers"))
                 edited.Remove("model_providers");
 
@@ -78,12 +78,12 @@ internal static class OtherConfigurations
         if (settings.UsesApiKeyHeader) provider["http_headers"] = new TomlTable { ["x-api-key"] = settings.Key };
         else provider["experimental_bearer_token"] = settings.Key;
 
-        if (!edited.TryGetValue("model_providers", out var catalog))
+        if (!edited.TryGetValue("model_providers", out var modelProviders))
         {
-            catalog = new TomlTable();
-            edited["model_providers"] = catalog;
+            modelProviders = new TomlTable();
+            edited["model_providers"] = modelProviders;
         }
-        if (catalog is not TomlTable providers)
+        if (modelProviders is not TomlTable providers)
             throw new SetupException("Codex 的模型供应商配置格式异常。");
 
         providers["misatra_desktop_setup"] = provider;
