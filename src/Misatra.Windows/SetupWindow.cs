@@ -215,8 +215,7 @@ internal sealed partial class SetupWindow : Form {
 		form.Controls.Add(pathRow);
 		AddField(executableRow, "程序位置", PathPicker(executable, browseExecutable));
 		form.Controls.Add(executableRow);
-		var modelLabel = new Label { Text = "模型", ForeColor = Navy, AutoSize = true, Margin = new(0, 15, 0, 6) };
-		form.Controls.Add(modelLabel);
+		form.Controls.Add(new Label { Text = "模型", ForeColor = Navy, AutoSize = true, Margin = new(0, 15, 0, 6) });
 		models.Margin = Padding.Empty;
 		models.EnableHeadersVisualStyles = false;
 		models.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(235, 242, 250);
@@ -397,7 +396,7 @@ internal sealed partial class SetupWindow : Form {
 				if (files.ClaudeSealedKey()) return;
 				await Task.Delay(250);
 			}
-		} catch (Exception error) when (error is System.ComponentModel.Win32Exception or System.Runtime.InteropServices.COMException or IOException or JsonException) {
+		} catch (Exception error) when (error is Win32Exception or System.Runtime.InteropServices.COMException or IOException or JsonException) {
 			// Fall through to the same rollback used when Claude does not emit a credential.
 		}
 		// Rollback sits in finally so the original configuration comes back even when stopping
@@ -406,7 +405,7 @@ internal sealed partial class SetupWindow : Form {
 		finally { change.Rollback(); }
 		// A failed relaunch is ignored because the SetupException below still reports the outcome.
 		try { target.Open(); }
-		catch (Exception error) when (error is System.ComponentModel.Win32Exception or System.Runtime.InteropServices.COMException or IOException) { }
+		catch (Exception error) when (error is Win32Exception or System.Runtime.InteropServices.COMException or IOException) { }
 		throw new SetupException("Claude 未确认加密保存 Key，已恢复原配置。请升级 Claude 或使用应用内配置。");
 	}
 }

@@ -18,7 +18,7 @@ internal sealed record FileChange(string Path, byte[]? Original, byte[]? Updated
       File.Delete(Path);
       return;
     }
-    string? directory = System.IO.Path.GetDirectoryName(Path)!;
+    string directory = System.IO.Path.GetDirectoryName(Path)!;
     Directory.CreateDirectory(directory);
     // The temporary file sits in the same directory so the move below is a rename within one
     // volume.

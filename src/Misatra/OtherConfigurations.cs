@@ -41,7 +41,7 @@ internal static class OtherConfigurations
             var unedited = Toml.ToModel(Text(original[0]));
             // Fields are restored only while they still hold values this code wrote, so later user
             // edits survive the undo.
-            if (Value(edited, "model_provider") == "misatra_desktop_setup")
+            if (Value(edited, "model_provider") == ConfigurationFiles.CodexProvider)
             {
                 RestoreTomlField(edited, unedited, "model");
                 RestoreTomlField(edited, unedited, "model_provider");
@@ -58,7 +58,7 @@ internal static class OtherConfigurations
             // dropped only if that leaves it empty and the original file had no model_providers.
             if (edited.TryGetValue("model_providers", out var edited_value)
                 && edited_value is TomlTable edited_providers
-                && edited_providers.Remove("misatra_desktop_setup")
+                && edited_providers.Remove(ConfigurationFiles.CodexProvider)
                 && edited_providers.Count == 0
                 && !unedited.ContainsKey("model_providers"))
                 edited.Remove("model_providers");
@@ -86,9 +86,9 @@ internal static class OtherConfigurations
         if (modelProviders is not TomlTable providers)
             throw new SetupException("Codex 的模型供应商配置格式异常。");
 
-        providers["misatra_desktop_setup"] = provider;
+        providers[ConfigurationFiles.CodexProvider] = provider;
         // These values pair with CodexFields by index, so both arrays must keep the same order.
-        object[] values = [settings.Models[0].Id, "misatra_desktop_setup", catalogPath, "low"];
+        object[] values = [settings.Models[0].Id, ConfigurationFiles.CodexProvider, catalogPath, "low"];
         for (var index = 0; index < CodexFields.Length; index += 1)
             edited[CodexFields[index]] = values[index];
 
@@ -97,7 +97,7 @@ internal static class OtherConfigurations
             slug = model.Id,
             display_name = model.Label,
             description = "自定义网关模型",
-            @base_instructions = "You are a helpful AI assistant.",
+            base_instructions = "You are a helpful AI assistant.",
             default_reasoning_level = "low",
             supported_reasoning_levels = new[]
             {
